@@ -53,7 +53,8 @@ public sealed class SequencerSettings : ISequencerSettings, IDisposable
                 return Enumerable.Empty<string>();
 
             List<string> recentSequences = [];
-            foreach (string current in key.GetValueNames())
+            // Value names are read in slot order: the registry does not promise any order.
+            foreach (string current in key.GetValueNames().OrderBy(name => name, StringComparer.Ordinal))
             {
                 // Only value names of exactly the prefix-plus-digits length are read, so other
                 // values stored under the key are ignored.

@@ -26,12 +26,16 @@ internal static class Program
             case "bitmap" when args.Length == 3:
                 ConvertBitmap(args[1], args[2]);
                 return 0;
+            case "recent":
+                Recent(args.Skip(1).ToList());
+                return 0;
             default:
                 Console.Error.WriteLine("""
                     usage: Example timer INTERVAL_MS COUNT|once
                            Example power
                            Example window
                            Example bitmap IN OUT
+                           Example recent [FILE...]
                     """);
                 return 2;
         }
@@ -82,6 +86,40 @@ internal static class Program
         Application.DoEvents();
         Application.DoEvents();
         Console.WriteLine($"after Activate: focus on {FocusedWindow(main, dialog)}");
+    }
+
+    /// <summary>
+    /// Writes the recent sequence list when files are given, prints it, and prints every list
+    /// that this instance and a second one were told of.
+    /// </summary>
+    private static void Recent(List<string> files)
+    {
+        using var settings = new SequencerSettings();
+        using var second = new SequencerSettings();
+        using var secondTold = new ManualResetEventSlim();
+        settings.RecentSequencesChanged += (_, e) => PrintList("changed", e.RecentSequences);
+        second.RecentSequencesChanged += (_, e) =>
+        {
+            PrintList("second instance told", e.RecentSequences);
+            secondTold.Set();
+        };
+
+        if (files.Count > 0)
+            settings.SetRecentSequences(files);
+        PrintList("recent sequences", settings.GetRecentSequences());
+
+        if (files.Count > 0 && !secondTold.Wait(TimeSpan.FromSeconds(2)))
+            Console.WriteLine("second instance told nothing (the list did not change)");
+    }
+
+    private static void PrintList(string title, IEnumerable<string> files)
+    {
+        lock (Console.Out)
+        {
+            Console.WriteLine($"{title}:");
+            foreach (string file in files)
+                Console.WriteLine("  " + file);
+        }
     }
 
     private static string FocusedWindow(params Form[] forms) => forms.FirstOrDefault(f => f.ContainsFocus)?.Text ?? "no window";
