@@ -26,6 +26,8 @@ public sealed class RegistryMonitor : IDisposable
     private readonly string subKey;
     private readonly ManualResetEventSlim stopping = new();
     private Thread? thread;
+    private RegistryKey? baseKey;
+    private RegistryKey? key;
 
     public RegistryMonitor(RegistryHive hive, string subKey)
     {
@@ -53,6 +55,8 @@ public sealed class RegistryMonitor : IDisposable
     {
         stopping.Set();
         thread?.Join();
+        key?.Dispose();
+        baseKey?.Dispose();
     }
 
     private void Watch()
@@ -70,16 +74,27 @@ public sealed class RegistryMonitor : IDisposable
     }
 
     /// <summary>
-    /// What the filter names, as text; null when the key does not exist.
+    /// What the filter names, as text; null when the key does not exist. The key stays open between
+    /// reads, so that the values are read where every writer in this process writes them.
     /// </summary>
     private string? ReadWatched()
     {
-        using RegistryKey baseKey = RegistryKey.OpenBaseKey(hive, RegistryView.Default);
-        using RegistryKey? key = baseKey.OpenSubKey(subKey);
-        if (key == null || (RegChangeNotifyFilter & RegChangeNotifyFilter.Value) == 0)
-            return null;
+        try
+        {
+            baseKey ??= RegistryKey.OpenBaseKey(hive, RegistryView.Default);
+            key ??= baseKey.OpenSubKey(subKey);
+            if (key == null || (RegChangeNotifyFilter & RegChangeNotifyFilter.Value) == 0)
+                return null;
 
-        return string.Join("\n", key.GetValueNames().OrderBy(name => name, StringComparer.Ordinal).Select(name =>
-            name + "=" + (key.GetValue(name) is IEnumerable items and not string ? string.Join(",", items.Cast<object>()) : key.GetValue(name))));
+            return string.Join("\n", key.GetValueNames().OrderBy(name => name, StringComparer.Ordinal).Select(name =>
+                name + "=" + (key.GetValue(name) is IEnumerable items and not string ? string.Join(",", items.Cast<object>()) : key.GetValue(name))));
+        }
+        catch (IOException)
+        {
+            // The key was deleted; it is opened again once it exists.
+            key?.Dispose();
+            key = null;
+            return null;
+        }
     }
 }

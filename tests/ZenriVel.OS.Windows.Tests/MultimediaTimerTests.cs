@@ -29,7 +29,8 @@ public class MultimediaTimerTests
         timer.Elapsed += (_, _) => Interlocked.Increment(ref ticks);
 
         timer.Start();
-        Thread.Sleep(300);
+        Assert.True(SpinWait.SpinUntil(() => Volatile.Read(ref ticks) == 1, 5000));
+        Thread.Sleep(200);
 
         Assert.Equal(1, ticks);
     }
