@@ -2,6 +2,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using SkiaSharp;
 using ZenriVel.OS.Windows;
+using ZenriVel.OS.Windows.WinActivation;
 
 namespace Example;
 
@@ -29,6 +30,12 @@ internal static class Program
             case "recent":
                 Recent(args.Skip(1).ToList());
                 return 0;
+            case "license" when args.Length is 3 or 4:
+                License(args[1], args[2], args.ElementAtOrDefault(3));
+                return 0;
+            case "computerid" when args.Length <= 2:
+                ComputerIdentity(args.ElementAtOrDefault(1));
+                return 0;
             default:
                 Console.Error.WriteLine("""
                     usage: Example timer INTERVAL_MS COUNT|once
@@ -36,6 +43,8 @@ internal static class Program
                            Example window
                            Example bitmap IN OUT
                            Example recent [FILE...]
+                           Example license NAME KEY [TOKEN-OR-OFFLINE-KEY]
+                           Example computerid [OTHER-ID]
                     """);
                 return 2;
         }
@@ -120,6 +129,37 @@ internal static class Program
             foreach (string file in files)
                 Console.WriteLine("  " + file);
         }
+    }
+
+    /// <summary>
+    /// Prints the licence state and the registration key for NAME and KEY, then tries the token
+    /// or offline key when one is given.
+    /// </summary>
+    private static void License(string name, string key, string? tokenOrOfflineKey)
+    {
+        var activation = new Activation();
+        Console.WriteLine($"computer id:      {activation.ComputerID}");
+        Console.WriteLine($"feature level:    {activation.FeatureLevelName}");
+        Console.WriteLine($"activated:        {activation.IsActivated}");
+        Console.WriteLine($"max tracks:       {activation.MaxTracks}");
+        Console.WriteLine($"registration key: {activation.OfflineRegistrationKey(name, key)}");
+        if (tokenOrOfflineKey == null)
+            return;
+
+        if (tokenOrOfflineKey.Length >= 96)
+            activation.ActivateLOR(tokenOrOfflineKey, name, key);
+        else
+            activation.ActivateLOROffline(tokenOrOfflineKey, name, key);
+        Console.WriteLine($"activated:        {activation.IsActivated}");
+        Console.WriteLine($"activation issue: {activation.ActivationIssue}");
+    }
+
+    private static void ComputerIdentity(string? otherId)
+    {
+        var id = new ComputerId();
+        Console.WriteLine($"this computer: {id}");
+        if (otherId != null)
+            Console.WriteLine($"{otherId} matches: {id.MatchesId(otherId)}");
     }
 
     private static string FocusedWindow(params Form[] forms) => forms.FirstOrDefault(f => f.ContainsFocus)?.Text ?? "no window";
