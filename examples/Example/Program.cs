@@ -2,6 +2,8 @@ using System.Drawing;
 using System.Windows.Forms;
 using SkiaSharp;
 using ZenriVel.OS.Windows;
+using ZenriVel.DotNetShared.OS.Interfaces;
+using ZenriVel.OS.Windows.Video.AVI;
 using ZenriVel.OS.Windows.WinActivation;
 
 namespace Example;
@@ -36,6 +38,9 @@ internal static class Program
             case "computerid" when args.Length <= 2:
                 ComputerIdentity(args.ElementAtOrDefault(1));
                 return 0;
+            case "frames" when args.Length >= 2:
+                Frames(args[1], args.Skip(2).Select(long.Parse));
+                return 0;
             default:
                 Console.Error.WriteLine("""
                     usage: Example timer INTERVAL_MS COUNT|once
@@ -45,6 +50,7 @@ internal static class Program
                            Example recent [FILE...]
                            Example license NAME KEY [TOKEN-OR-OFFLINE-KEY]
                            Example computerid [OTHER-ID]
+                           Example frames FILE MS...
                     """);
                 return 2;
         }
@@ -160,6 +166,34 @@ internal static class Program
         Console.WriteLine($"this computer: {id}");
         if (otherId != null)
             Console.WriteLine($"{otherId} matches: {id.MatchesId(otherId)}");
+    }
+
+    /// <summary>
+    /// Opens a movie with the grabber for its extension and saves the frame at each MS as
+    /// FILE-MS.png.
+    /// </summary>
+    private static void Frames(string file, IEnumerable<long> milliseconds)
+    {
+        using IFrameGrabber grabber = Path.GetExtension(file).ToLowerInvariant() switch
+        {
+            ".avi" => new AviFrameGrabber(file),
+            _ => throw new NotSupportedException("No frame grabber for " + file),
+        };
+        grabber.Open(TimeSpan.FromSeconds(5), CancellationToken.None);
+        Console.WriteLine($"{grabber.Width}x{grabber.Height}, {grabber.Duration} ms");
+        foreach (long ms in milliseconds)
+        {
+            SKBitmap? frame = grabber.GetFrameAt(ms);
+            if (frame == null)
+            {
+                Console.WriteLine($"{ms} ms: no frame");
+                continue;
+            }
+            string output = $"{file}-{ms}.png";
+            using (Bitmap bitmap = frame.ToBitmap())
+                bitmap.Save(output, System.Drawing.Imaging.ImageFormat.Png);
+            Console.WriteLine($"{ms} ms: saved {output}");
+        }
     }
 
     private static string FocusedWindow(params Form[] forms) => forms.FirstOrDefault(f => f.ContainsFocus)?.Text ?? "no window";
