@@ -4,6 +4,7 @@ using SkiaSharp;
 using ZenriVel.OS.Windows;
 using ZenriVel.DotNetShared.OS.Interfaces;
 using ZenriVel.OS.Windows.Video.AVI;
+using ZenriVel.OS.Windows.Video.WMV;
 using ZenriVel.OS.Windows.WinActivation;
 
 namespace Example;
@@ -177,6 +178,7 @@ internal static class Program
         using IFrameGrabber grabber = Path.GetExtension(file).ToLowerInvariant() switch
         {
             ".avi" => new AviFrameGrabber(file),
+            ".wmv" => new WmvFrameGrabber(file),
             _ => throw new NotSupportedException("No frame grabber for " + file),
         };
         grabber.Open(TimeSpan.FromSeconds(5), CancellationToken.None);

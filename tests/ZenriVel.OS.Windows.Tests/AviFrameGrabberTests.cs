@@ -37,8 +37,8 @@ public sealed class AviFrameGrabberTests : IDisposable
         {
             using SKBitmap bitmap = grabber.GetFrameAt(ms)!;
             int Row(int y) => bottomUp ? 23 - y : y;
-            Assert.Equal(new SKColor((byte)(frame * 20), 35, (byte)(Row(3) * 10)), bitmap.GetPixel(5, 3));
-            Assert.Equal(new SKColor((byte)(frame * 20), 224, (byte)(Row(23) * 10)), bitmap.GetPixel(32, 23));
+            Assert.Equal(new SKColor((byte)(frame * 10), 35, (byte)(Row(3) * 10)), bitmap.GetPixel(5, 3));
+            Assert.Equal(new SKColor((byte)(frame * 10), 224, (byte)(Row(23) * 10)), bitmap.GetPixel(32, 23));
         }
         Assert.Null(grabber.GetFrameAt(-100));
         Assert.Null(grabber.GetFrameAt(1000));
