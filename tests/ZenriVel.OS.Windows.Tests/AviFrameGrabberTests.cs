@@ -3,14 +3,9 @@ using ZenriVel.OS.Windows.Video.AVI;
 
 namespace ZenriVel.OS.Windows.Tests;
 
-public sealed class AviFrameGrabberTests : IDisposable
+public sealed class AviFrameGrabberTests : MovieTests
 {
-    private readonly string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "avi-" + Guid.NewGuid().ToString("N"))).FullName;
-
-    public void Dispose() => Directory.Delete(folder, true);
-
-    private string MakeAvi(string name, string codecArguments) =>
-        Movies.Make(folder, name, string.Format(Movies.Gradient, "33x24"), "-t 1 " + codecArguments);
+    private string MakeAvi(string name, string codecArguments) => MakeMovie(name, "33x24", "-t 1 " + codecArguments);
 
     [Theory]
     [InlineData("bgr24", false)]
@@ -63,7 +58,7 @@ public sealed class AviFrameGrabberTests : IDisposable
     public void CompressedOrNonAviFilesAreRefused()
     {
         string compressed = MakeAvi("compressed.avi", "-c:v mjpeg");
-        string text = Path.Combine(folder, "text.avi");
+        string text = PathOf("text.avi");
         File.WriteAllText(text, "RIFF but not a movie");
 
         var manager = new AviManager(compressed, OpenFileMode.Read);

@@ -4,12 +4,8 @@ using ZenriVel.OS.Windows.Video.WMV;
 
 namespace ZenriVel.OS.Windows.Tests;
 
-public sealed class WmvFrameGrabberTests : IDisposable
+public sealed class WmvFrameGrabberTests : MovieTests
 {
-    private readonly string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "wmv-" + Guid.NewGuid().ToString("N"))).FullName;
-
-    public void Dispose() => Directory.Delete(folder, true);
-
     /// <summary>
     /// The frame's red tells its number (10 a frame); blue grows downwards, green to the right.
     /// wmv2 is lossy: red stays within 8 of its value, closer than the next frame's.
@@ -29,7 +25,7 @@ public sealed class WmvFrameGrabberTests : IDisposable
     [Fact]
     public void FramesAreReadForwardSoughtAndCached()
     {
-        string path = Movies.Make(folder, "movie.wmv", string.Format(Movies.Gradient, "66x48"), "-t 2 -c:v wmv2");
+        string path = MakeMovie("movie.wmv", "66x48", "-t 2 -c:v wmv2");
         using var grabber = new WmvFrameGrabber(path);
 
         grabber.Open(TimeSpan.FromSeconds(1), CancellationToken.None);
@@ -48,8 +44,8 @@ public sealed class WmvFrameGrabberTests : IDisposable
     [Fact]
     public void FileIsOpenInOneGrabberAtATimeAndUnreadableFilesFail()
     {
-        string path = Movies.Make(folder, "movie.wmv", string.Format(Movies.Gradient, "66x48"), "-t 1 -c:v wmv2");
-        string text = Path.Combine(folder, "text.wmv");
+        string path = MakeMovie("movie.wmv", "66x48", "-t 1 -c:v wmv2");
+        string text = PathOf("text.wmv");
         File.WriteAllText(text, "not a movie");
         using var first = new WmvFrameGrabber(path);
         using var second = new WmvFrameGrabber(path);
