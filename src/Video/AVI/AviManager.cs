@@ -33,15 +33,17 @@ public sealed class AviManager
         try
         {
             // An AVI is a RIFF 'AVI ' form; files past 1 GB go on in RIFF 'AVIX' forms.
+            string expectedForm = "AVI ";
             while (file.Length - file.Position >= 12)
             {
                 string id = ReadFourCC();
                 long end = file.Position + 4 + reader.ReadUInt32();
                 string form = ReadFourCC();
-                if (id != "RIFF" || form != (file.Position == 12 ? "AVI " : "AVIX"))
+                if (id != "RIFF" || form != expectedForm)
                     throw new InvalidDataException("Not an AVI file: " + fileName);
                 ReadChunks(Math.Min(end, file.Length), null);
                 file.Position = end + (end & 1);
+                expectedForm = "AVIX";
             }
             if (videoStreamIndex >= 0)
                 videoStream = new VideoStream(file, width, biHeight, bitCount, compression, frameRate, frames);
@@ -77,11 +79,11 @@ public sealed class AviManager
                     streamIndex++;
                 ReadChunks(Math.Min(file.Position + size - 4, end), type == "strl" ? "strl" + streamIndex : type);
             }
-            else if (list == "strl" + videoStreamIndex || (id == "strh" && videoStreamIndex < 0))
+            else if (list != null && list.StartsWith("strl"))
             {
-                ReadStreamChunk(id, list!);
+                ReadStreamChunk(id, int.Parse(list[4..]));
             }
-            else if (list is "movi" or "rec " && videoStreamIndex >= 0 && id.Length == 4
+            else if (list is "movi" or "rec " && videoStreamIndex >= 0
                 && id[2..] is "db" or "dc" && int.TryParse(id[..2], out int stream) && stream == videoStreamIndex)
             {
                 frames.Add((file.Position, (int)size));
@@ -90,21 +92,24 @@ public sealed class AviManager
         }
     }
 
-    private void ReadStreamChunk(string id, string list)
+    /// <summary>
+    /// Reads a chunk of the strl list of stream; the first video stream's headers are kept.
+    /// </summary>
+    private void ReadStreamChunk(string id, int stream)
     {
-        if (id == "strh")
+        if (id == "strh" && videoStreamIndex < 0)
         {
             // AVISTREAMHEADER: fccType, fccHandler, dwFlags, wPriority, wLanguage,
             // dwInitialFrames, dwScale, dwRate...
             if (ReadFourCC() != "vids")
                 return;
-            videoStreamIndex = int.Parse(list[4..]);
+            videoStreamIndex = stream;
             reader.ReadBytes(16);
             uint scale = reader.ReadUInt32();
             uint rate = reader.ReadUInt32();
             frameRate = scale == 0 ? 0 : (double)rate / scale;
         }
-        else if (id == "strf")
+        else if (id == "strf" && stream == videoStreamIndex)
         {
             // BITMAPINFOHEADER: biSize, biWidth, biHeight, biPlanes, biBitCount, biCompression...
             reader.ReadUInt32();
