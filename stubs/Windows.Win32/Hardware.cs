@@ -85,8 +85,10 @@ namespace Windows.Win32
             if (statvfs(lpRootPathName, out StatVfs vfs) != 0)
                 return false;
 
+            // The last mount on the path is the one in force; /proc/mounts names it without a trailing '/'.
+            string mountPoint = lpRootPathName.Length > 1 ? lpRootPathName.TrimEnd('/') : lpRootPathName;
             string? fileSystem = File.ReadAllLines("/proc/mounts").Select(line => line.Split(' '))
-                .LastOrDefault(fields => fields.Length > 2 && fields[1] == lpRootPathName.TrimEnd('/').PadRight(1, '/'))?[2];
+                .LastOrDefault(fields => fields.Length > 2 && fields[1] == mountPoint)?[2];
             *lpVolumeSerialNumber = (uint)vfs.f_fsid;
             *lpMaximumComponentLength = (uint)vfs.f_namemax;
             *lpFileSystemFlags = (uint)vfs.f_flag;
