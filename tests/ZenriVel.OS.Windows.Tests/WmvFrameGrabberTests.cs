@@ -52,6 +52,8 @@ public sealed class WmvFrameGrabberTests : MovieTests
 
         first.Open(TimeSpan.FromSeconds(1), CancellationToken.None);
         Assert.Throws<TimeoutException>(() => second.Open(TimeSpan.FromMilliseconds(100), CancellationToken.None));
+        second.Dispose();
+        Assert.Throws<TimeoutException>(() => second.Open(TimeSpan.FromMilliseconds(100), CancellationToken.None));
         first.Close();
         second.Open(TimeSpan.FromSeconds(1), CancellationToken.None);
         AssertFrame(0, second.GetFrameAt(0));

@@ -123,9 +123,10 @@ public sealed class WmvFrameGrabber : IFrameGrabber
             {
                 Marshal.FinalReleaseComObject(syncReader);
                 syncReader = null;
+                // Runs only when a reader exists, so a grabber whose Open timed out, or a second
+                // Close, does not release another grabber's lock.
+                fileLock.Release();
             }
-
-            fileLock.Release();
         }
         catch(Exception e)
         {
@@ -197,7 +198,7 @@ public sealed class WmvFrameGrabber : IFrameGrabber
             {
                 sample.GetBufferAndLength(out var buffer, out var length);
  
-                var bitmap = new Bitmap(Width, Height, PixelFormat.Format24bppRgb);
+                using var bitmap = new Bitmap(Width, Height, PixelFormat.Format24bppRgb);
                 var bmpData = bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height), ImageLockMode.ReadWrite, bitmap.PixelFormat);
                 // Never copies past the end of either the sample or the bitmap.
                 uint toCopy = Math.Min(length, expectedBytes);
