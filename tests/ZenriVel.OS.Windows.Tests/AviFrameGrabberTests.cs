@@ -42,8 +42,9 @@ public sealed class AviFrameGrabberTests : MovieTests
     [Fact]
     public void FileIsOpenInOneGrabberAtATime()
     {
+        using var first = new AviFrameGrabber(PathOf("movie.avi"));
+        Assert.Throws<FileNotFoundException>(() => first.Open(TimeSpan.FromSeconds(1), CancellationToken.None));
         string path = MakeAvi("movie.avi", "-c:v rawvideo -pix_fmt bgr24");
-        using var first = new AviFrameGrabber(path);
         using var second = new AviFrameGrabber(path);
 
         first.Open(TimeSpan.FromSeconds(1), CancellationToken.None);

@@ -32,7 +32,16 @@ public sealed class AviFrameGrabber : IFrameGrabber
             throw new TimeoutException("Movie file is already open: " + Filename);
         }
 
-        aviManager = new AviManager(Filename, OpenFileMode.Read);
+        try
+        {
+            aviManager = new AviManager(Filename, OpenFileMode.Read);
+        }
+        catch
+        {
+            // Close releases the lock only when a manager exists.
+            fileLock.Release();
+            throw;
+        }
         videoStream = aviManager.GetVideoStream();
  
         Width = videoStream.Width;
