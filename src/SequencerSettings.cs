@@ -15,7 +15,12 @@ public sealed class SequencerSettings : ISequencerSettings, IDisposable
     /// Read by the registry change handler so that this object's own writes don't raise a second
     /// notification.
     /// </summary>
-    private bool isUpdating; // Flag to indicate if we are updating the registry
+    private volatile bool isUpdating; // Flag to indicate if we are updating the registry
+    /// <summary>
+    /// The list last raised in RecentSequencesChanged. The monitor may report this object's own
+    /// write after the flag is cleared, so the handler raises only a list that differs from it.
+    /// </summary>
+    private volatile IEnumerable<string>? lastRaised;
     private string RecentFilesKey { get; } = LORRegistry.SEKeyName("RecentFiles");
     private ILogger Logger { get; }
     private RegistryMonitor RegistrySequencesMonitor { get; }
@@ -113,7 +118,7 @@ public sealed class SequencerSettings : ISequencerSettings, IDisposable
             }
 
             // Fire the event
-            this.RecentSequencesChanged?.Invoke(this, new(this.GetRecentSequences()));
+            this.RecentSequencesChanged?.Invoke(this, new(this.lastRaised = this.GetRecentSequences()));
         }
         catch (Exception ex)
         {
@@ -132,7 +137,10 @@ public sealed class SequencerSettings : ISequencerSettings, IDisposable
         // If we are updating the registry ourselves, we don't want to fire the event
         if (this.isUpdating)
             return;
-        this.RecentSequencesChanged?.Invoke(this, new(this.GetRecentSequences()));
+        IEnumerable<string> recentSequences = this.GetRecentSequences();
+        if (this.lastRaised != null && recentSequences.SequenceEqual(this.lastRaised))
+            return;
+        this.RecentSequencesChanged?.Invoke(this, new(this.lastRaised = recentSequences));
     }
 
     public void Dispose()
