@@ -49,7 +49,7 @@ public sealed class AviFrameGrabber : IFrameGrabber
         if (videoStream.FrameRate > 0)
         {
             // 750 frames at 25 fps gives 30,000 ms. A rate of zero leaves Duration at 0.
-            Duration = (long)(((double)videoStream.CountFrames / videoStream.FrameRate) * 1000);
+            Duration = (long)(videoStream.CountFrames / videoStream.FrameRate * 1000);
         }
 
         // Must run before GetBitmap can read frames.
