@@ -9,7 +9,7 @@ public static class SingleInstanceHelper
     /// Every process that registers this same string gets the same message id, so running instances
     /// can signal one another.
     /// </summary>
-    public static readonly uint WM_SHOWMAINAPPWINDOW = PInvoke.RegisterWindowMessage($"WM_SHOWMAINAPPWINDOW");
+    public static readonly uint WM_SHOWMAINAPPWINDOW = PInvoke.RegisterWindowMessage("WM_SHOWMAINAPPWINDOW");
 
     public static void Activate(nint handle)
     {
